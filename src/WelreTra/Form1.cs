@@ -77,11 +77,10 @@ namespace WelreTra
 
         private void Form1_Load(object sender, EventArgs e)
         {
-            // The form stays disabled, minimised and out of the taskbar while loading. The delayed
-            // callback in LoadProject undoes all three.
+            // The form stays disabled and minimised while loading. The delayed callback in
+            // LoadProject undoes both.
             Enabled = false;
             WindowState = FormWindowState.Minimized;
-            ShowInTaskbar = false;
 
 
             #region Init (Before SizeChangedxx)
@@ -161,7 +160,6 @@ namespace WelreTra
                         // The reference is cleared so the disposed window cannot be used again.
                         startupWindow = null;
                         Enabled = true;
-                        ShowInTaskbar = true;
                         WindowState = FormWindowState.Normal;
                         Activate();
                     }));

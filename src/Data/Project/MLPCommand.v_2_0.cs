@@ -1,6 +1,5 @@
 using WelreTra.Lib.Data.Files;
 using WelreTra.Lib.Media.Vision;
-using WelreTra.Lib.Reflection;
 using WelreTra.UI.Windows.Controls;
 using System;
 using System.Collections.Generic;
