@@ -178,11 +178,14 @@ namespace DirectShowLib
         {
             lock (sync)
             {
-                completion?.Dispose();
+                if (completion != null)
+                {
+                    return S_OK;
+                }
                 runSince = DateTime.UtcNow;
                 Timer timer = null;
                 // The callback waits for this lock, so it sees completion set to its own timer
-                // unless Stop or another Run replaced it first.
+                // unless Stop cancelled it first.
                 timer = new Timer(_ =>
                 {
                     lock (sync)
@@ -206,21 +209,23 @@ namespace DirectShowLib
         {
             lock (sync)
             {
-                if (completion != null)
-                {
-                    completion.Dispose();
-                    completion = null;
-                    position = Math.Min(duration, position + (DateTime.UtcNow - runSince).TotalSeconds);
-                }
+                position = CurrentPosition;
+                completion?.Dispose();
+                completion = null;
             }
             return S_OK;
         }
+
+        /// <summary>
+        /// While running, the position moves on with the time since Run, up to the duration.
+        /// </summary>
+        double CurrentPosition => completion == null ? position : Math.Min(duration, position + (DateTime.UtcNow - runSince).TotalSeconds);
 
         public int get_CurrentPosition(out double pllTime)
         {
             lock (sync)
             {
-                pllTime = completion == null ? position : Math.Min(duration, position + (DateTime.UtcNow - runSince).TotalSeconds);
+                pllTime = CurrentPosition;
             }
             return S_OK;
         }
