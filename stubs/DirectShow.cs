@@ -12,8 +12,7 @@ namespace DirectShowLib
 {
     public enum OABool
     {
-        False = 0,
-        True = -1
+        False = 0
     }
 
     [Flags]
@@ -102,7 +101,7 @@ namespace DirectShowLib
         static readonly Guid AsfVideoMedia = new Guid("BC19EFC0-5B4D-11CF-A8FD-00805F5C442B");
 
         readonly ManualResetEvent eventSignal = new ManualResetEvent(false);
-        readonly System.Collections.Concurrent.ConcurrentQueue<EventCode> events = new System.Collections.Concurrent.ConcurrentQueue<EventCode>();
+        readonly System.Collections.Generic.Queue<EventCode> events = new System.Collections.Generic.Queue<EventCode>();
         readonly object sync = new object();
         int width, height;
         double duration, position;
@@ -250,12 +249,19 @@ namespace DirectShowLib
         public int GetEvent(out EventCode lEventCode, out IntPtr lParam1, out IntPtr lParam2, int msTimeout)
         {
             lParam1 = lParam2 = IntPtr.Zero;
-            if (events.TryDequeue(out lEventCode))
+            // Under the lock, so a Complete queued by the timer can't fall between the empty
+            // check and the Reset and leave the event unsignalled.
+            lock (sync)
             {
-                return S_OK;
+                if (events.Count > 0)
+                {
+                    lEventCode = events.Dequeue();
+                    return S_OK;
+                }
+                lEventCode = default;
+                eventSignal.Reset();
+                return E_Abort;
             }
-            eventSignal.Reset();
-            return E_Abort;
         }
 
         public int FreeEventParams(EventCode lEvCode, IntPtr lParam1, IntPtr lParam2) => S_OK;

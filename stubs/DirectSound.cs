@@ -1,7 +1,6 @@
 // Stand-in for Managed DirectX's Microsoft.DirectX.DirectSound, which drives a Windows sound device.
 // A secondary buffer reads the WAV file's sample data and keeps a play cursor over it; no sound is made.
 using System;
-using System.IO;
 using System.Windows.Forms;
 using NAudio.Wave;
 
@@ -9,16 +8,12 @@ namespace Microsoft.DirectX.DirectSound
 {
     public enum CooperativeLevel
     {
-        Normal = 1,
-        Priority = 2,
-        WritePrimary = 4
+        Normal = 1
     }
 
-    [Flags]
     public enum BufferPlayFlags
     {
-        Default = 0,
-        Looping = 1
+        Default = 0
     }
 
     public class Device
