@@ -56,7 +56,7 @@ namespace WelreTra.Tests
         [Fact]
         public void AudioPlaysTheWaveFromItsStart()
         {
-            string path = Write("", ".wav");
+            string path = TempPath(".wav");
             using (var writer = new WaveFileWriter(path, new WaveFormat(8000, 16, 1)))
                 writer.Write(new byte[16000], 0, 16000);
             var project = Load($"1 A Audio=\"{path}\"\n");
@@ -94,7 +94,7 @@ namespace WelreTra.Tests
         [Fact]
         public void BackgroundSetsAnImageWithItsLayoutOrAColour()
         {
-            string picture = Write("", ".png");
+            string picture = TempPath(".png");
             using (var bitmap = new Bitmap(4, 3))
                 bitmap.Save(picture, ImageFormat.Png);
             var project = Load($"1 I Background=\"Image,{picture},Zoom,false\"\n1 R Background=SolidColor,128,0,0\n");

@@ -21,9 +21,11 @@ namespace WelreTra.Tests
     /// </summary>
     static class TestProject
     {
-        public static string Write(string content, string extension = ".mlp")
+        public static string TempPath(string extension) => Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
+
+        public static string Write(string content)
         {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
+            string path = TempPath(".mlp");
             File.WriteAllText(path, content);
             return path;
         }
@@ -61,7 +63,7 @@ namespace WelreTra.Tests
             var form = NewForm();
             // The program loads once the startup window is shown, so its handle exists.
             _ = ((Form)Field(form, "startupWindow")).Handle;
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string folder = TempPath("");
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, MuseLiveProject_v2_0.DefaultFileName), MuseLiveProject_v2_0.DefaultProjectContent + lines);
             string working = Environment.CurrentDirectory;
@@ -117,7 +119,7 @@ namespace WelreTra.Tests
             BitConverter.GetBytes(5).CopyTo(header, 48);
             BitConverter.GetBytes(width).CopyTo(header, 64);
             BitConverter.GetBytes(height).CopyTo(header, 68);
-            string path = Write("", ".avi");
+            string path = TempPath(".avi");
             File.WriteAllBytes(path, header);
             return path;
         }
