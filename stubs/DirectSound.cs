@@ -29,7 +29,7 @@ namespace Microsoft.DirectX.DirectSound
         public bool ControlVolume { get; set; }
     }
 
-    public class SecondaryBuffer
+    public class SecondaryBuffer : IDisposable
     {
         private readonly byte[] data;
         private int position;
@@ -58,6 +58,11 @@ namespace Microsoft.DirectX.DirectSound
         }
 
         public void Stop()
+        {
+        }
+
+        // The data is managed memory only; there is no device buffer to release.
+        public void Dispose()
         {
         }
     }

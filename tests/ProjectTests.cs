@@ -1,9 +1,11 @@
+using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Forms;
 using NAudio.Wave;
 using WelreTra.Lib.Data.Project;
+using WelreTra.Lib.Data.Project.MLPC_v2_0_Commands;
 using WelreTra.Lib.Media.Vision;
 using WelreTra.UI.Windows.Controls;
 using Xunit;
@@ -34,6 +36,7 @@ namespace WelreTra.Tests
             Assert.Equal("C Home", KeysOn(3));
             Assert.Single(Enumerable.Range(1, 32).Select(page => Binding(project, page, Keys.Home)).Distinct());
             Assert.Equal((5, 4), (project.Stage.Column, project.Stage.Row));
+            Assert.False((bool)Field(MLPCManager.Commands["StagePosition"], "disposed"));
         }
 
         [Fact]
@@ -97,10 +100,15 @@ namespace WelreTra.Tests
             string picture = TempPath(".png");
             using (var bitmap = new Bitmap(4, 3))
                 bitmap.Save(picture, ImageFormat.Png);
-            var project = Load($"1 I Background=\"Image,{picture},Zoom,false\"\n1 R Background=SolidColor,128,0,0\n");
+            var project = Load($"\"@\" Background=\"Image,{picture},Center,true\"\n1 I Background=\"Image,{picture},Zoom,false\"\n1 R Background=SolidColor,128,0,0\n");
             var panel = project.Stage.panel_Stage;
+            Assert.Equal(new Size(4, 3), panel.BackgroundImage.Size);
+            Assert.Equal(ImageLayout.Center, panel.BackgroundImageLayout);
 
             Binding(project, 1, Keys.I).Excute();
+            var first = panel.BackgroundImage;
+            Binding(project, 1, Keys.I).Excute();
+            Assert.Throws<ArgumentException>(() => first.Size);
             Assert.Equal(new Size(4, 3), panel.BackgroundImage.Size);
             Assert.Equal(ImageLayout.Zoom, panel.BackgroundImageLayout);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using WelreTra.Lib.Data.Files;
@@ -37,6 +38,28 @@ namespace WelreTra.Tests
             Assert.Equal(new[] { Pair("a", "x y\t\"\\ABA"), Pair("b", "c") }, lines[0]);
             Assert.Equal(new[] { Pair("d", "e#f") }, lines[1]);
             Assert.Equal(2, lines.Count);
+        }
+
+        [Fact]
+        public void BlocksNumberTheirLinesOnFromTheHeadersAndTakeTrailingComments()
+        {
+            var lines = Read("a { # outer\n    b=c { # inner\n        d\n    } # inner\n    e\n} # outer\n");
+
+            Assert.Equal(new[] { Pair("Anony0", "a"), Pair("b", "c"), Pair("Anony1", "d") }, lines[0]);
+            Assert.Equal(new[] { Pair("Anony0", "a"), Pair("Anony1", "e") }, lines[1]);
+            Assert.Equal(2, lines.Count);
+        }
+
+        [Fact]
+        public void AFileThatAnotherReaderHoldsOpenStillLoads()
+        {
+            string path = Write("a=b\n");
+            var keyLog = new KeyLog_v2_0();
+
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                keyLog.Load(path);
+
+            Assert.Equal(new[] { Pair("a", "b") }, keyLog.ProcessedLines.Single());
         }
 
         [Theory]

@@ -52,7 +52,7 @@ namespace WelreTra.Lib.Data.Files
             var rawLines = new List<string[]>();
             // The file is read twice, once to count lines and once here, so edits between the two
             // reads skew only the progress estimate.
-            FileStream filestream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.None);
+            using FileStream filestream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.None);
             StreamReader streamReader = new StreamReader(filestream);
             int lineCount = 0;
 
@@ -101,9 +101,9 @@ namespace WelreTra.Lib.Data.Files
                     _anonymousedBlocksCounter.Push(visibleItems.Count());
                     // The "{" part itself took one anonymous number, so it is excluded from the
                     // count that gets carried forward.
-                    anonymousValueCounterStack.Push(aValueCount - 1);
+                    anonymousValueCounterStack.Push(aValueCount - anonymousValueCount - 1);
 
-                    anonymousValueCount += aValueCount - 1;
+                    anonymousValueCount = aValueCount - 1;
                 }
                 else if (lastKV.Value == "}" && Regex.Match(lastKV.Key, "^" + Regex.Escape(AnonymousValuePrefix)).Success)
                 {
@@ -226,9 +226,9 @@ namespace WelreTra.Lib.Data.Files
                             break;
                         chCount++;
                     }
-                    // Whitespace followed by '#' ends the line; setting the index past the end
-                    // stops the loop.
-                    if (line[chCount + 1] == '#')
+                    // Whitespace followed by '#' ends the line, unless a "key=" still waits for its
+                    // value; setting the index past the end stops the loop.
+                    if (line[chCount + 1] == '#' && (partBuilder.Length == 0 || partBuilder[partBuilder.Length - 1] != '='))
                         chCount = line.Length + 1;
                     else
                     if (line[chCount + 1] == '=')
@@ -421,7 +421,7 @@ namespace WelreTra.Lib.Data.Files
                             throw new FormatException($"Line {lineIndex}, {chCount}: Incorrect beginning of the block, it must be eng by '{{'.");
                         // Only whitespace or a comment may follow "{"; the scan starts at
                         // chCount+2 because chCount+1 was already checked to be whitespace.
-                        for (int ch = chCount + 2; ch < line.Length; ch++)
+                        for (int ch = chCount + 2; ch < line.Length && line[ch] != '#'; ch++)
                         {
                             if (!IsWhiteSpace(line[ch]) && line[ch] != '#')
                                 throw new FormatException($"Line {lineIndex}, {chCount}: Incorrect beginning of the block, it must be eng by '{{'.");
@@ -437,7 +437,7 @@ namespace WelreTra.Lib.Data.Files
                             throw new FormatException($"Line {lineIndex}, {chCount}: Incorrect ending of the block, it must be only one character '}}' there.");
                         if (chCount + 1 < line.Length && !IsWhiteSpace(line[chCount + 1]))
                             throw new FormatException($"Line {lineIndex}, {chCount}: Incorrect ending of the block, it must be only one character '}}' there.");
-                        for (int ch = chCount + 2; ch < line.Length; ch++)
+                        for (int ch = chCount + 2; ch < line.Length && line[ch] != '#'; ch++)
                         {
                             if (!IsWhiteSpace(line[ch]) && line[ch] != '#')
                                 throw new FormatException($"Line {lineIndex}, {chCount}: Incorrect ending of the block, it must be only one character '}}' there.");

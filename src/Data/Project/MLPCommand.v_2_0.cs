@@ -56,10 +56,11 @@ namespace WelreTra.Lib.Data.Project
 			foreach (var command in MLPCManager.Commands)
 			{
 				// Collected from the global registry rather than from this line's commands. So
-				// every Excute calls DoBeforeExcute on all such registered commands.
-				if (command.Value is IHaveDoBeforeExcuteMLPC have)
+				// every Excute calls DoBeforeExcute on all such registered commands, each through an
+				// instance of this line's own, which Dispose releases.
+				if (command.Value is IHaveDoBeforeExcuteMLPC)
 				{
-					initList.Add(have);
+					initList.Add((IHaveDoBeforeExcuteMLPC)command.Value.Factory_Make());
 				}
 			}
 			//初始化列表
@@ -363,7 +364,7 @@ namespace WelreTra.Lib.Data.Project
                             pages[i].Add(new KeyValuePair<Keys, MLPCommand_v2_0>(
                                 (Keys)Enum.Parse(typeof(Keys), setKey), mlpCommand));
                         }
-                        catch (FormatException e)
+                        catch (ArgumentException e)
                         {
                             throw new FormatException($"Active Line {nali + 1}: {e.Message}", e);
                         }
@@ -389,12 +390,17 @@ namespace WelreTra.Lib.Data.Project
 
                     // The page number is parsed from the text as given. A non-numeric value makes
                     // int.Parse throw.
-                    var list = pages[int.Parse(setPage)];
+                    int pageNumber = int.Parse(setPage);
+                    if (pageNumber < MinPageNumber || MaxPageNumber < pageNumber)
+                    {
+                        throw new FormatException($"Active Line {nali + 1}: The page number should in [{MinPageNumber}, {MaxPageNumber}].");
+                    }
+                    var list = pages[pageNumber];
                     try
                     {
                         list.Add(new KeyValuePair<Keys, MLPCommand_v2_0>((Keys)Enum.Parse(typeof(Keys), setKey), mlpCommand));
                     }
-                    catch (FormatException e)
+                    catch (ArgumentException e)
                     {
                         throw new FormatException($"Active Line {nali + 1}: {e.Message}", e);
                     }

@@ -175,6 +175,7 @@ namespace WelreTra.Lib.Media.Vision {
                 if (fill)
                 {
                     this.players[x][y].SetSize(new Size((int)roleWidth, (int)roleHeight));
+                    this.players[x][y].SetLocation(new Point((int)(roleWidth * x), (int)(roleHeight * y)));
                 }
                 else {
                     float localLrcHeight;

@@ -88,6 +88,7 @@ namespace WelreTra.Lib.Data.Project.MLPC_v2_0_Commands
 
 		public void Excute()
 		{
+            Image previousImage = image;
             if(needBuffer == false)
             {
                 // Each unbuffered Excute decodes a fresh image that BackgorundChanged later
@@ -99,11 +100,16 @@ namespace WelreTra.Lib.Data.Project.MLPC_v2_0_Commands
 
             // This lets the previously active setter be told that the background changed.
             BackgroundSetterManager.RecordChangeBackground(project, this);
+            // Told of its own change, this setter sees its new load on the stage, so the load that
+            // a repeat run replaced is released here.
+            if (needBuffer == false)
+                previousImage?.Dispose();
         }
 
         public void BackgorundChanged()
         {
-            if(needBuffer == false)
+            // Once disposed, a buffered image too is released when the stage stops showing it.
+            if(needBuffer == false || disposed)
             {
                 //如果沒有緩衝，且介面已不再使用 image，則釋放 image。
                 if(project.Stage.panel_Stage.BackgroundImage != image)
@@ -129,8 +135,9 @@ namespace WelreTra.Lib.Data.Project.MLPC_v2_0_Commands
             {
                 if (disposing)
                 {
-                    // Runs for buffered images and for the last unbuffered load alike.
-                    if (image != null)
+                    // Runs for buffered images and for the last unbuffered load alike. An image
+                    // that the stage still shows is left to BackgorundChanged.
+                    if (image != null && project.Stage.panel_Stage.BackgroundImage != image)
                     {
                         image.Dispose();
                     }

@@ -66,9 +66,9 @@ namespace WelreTra.Lib.Data.Project.MLPC_v2_0_Commands
         public void Excute()
         {
             // Set by a StagePosition step earlier in the same command. Cells are zero-based: on a
-            // 3×2 stage X runs 0–2 and Y 0–1, so (3,0) is only logged and skipped.
+            // 3×2 stage X runs 0–2 and Y 0–1, so (3,0) or (-1,0) is only logged and skipped.
             Point p = (Point)mlpc.Data[MLPC_StagePosition.MLPCDataName_StagePosition];
-            if (p.X >= project.Stage.Column || p.Y >= project.Stage.Row)
+            if (p.X < 0 || p.Y < 0 || p.X >= project.Stage.Column || p.Y >= project.Stage.Row)
             {
                 Program.Form1.listBox_keyLog_AddText($"The video went completely over the stage border. Point = ({p.X}, {p.Y}); StageSize = ({project.Stage.Column}, {project.Stage.Row})");
                 return;

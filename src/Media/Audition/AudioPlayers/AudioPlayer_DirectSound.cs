@@ -30,6 +30,8 @@ namespace WelreTra.Lib.Media.Audition.AudioPlayers
             // enables volume changes.
             bufferDescription.GlobalFocus = true;
             bufferDescription.ControlVolume = true;
+            // The buffer of a file loaded before is released first.
+            audioBuffer?.Dispose();
             audioBuffer = new SecondaryBuffer(path, bufferDescription, audioDevice);
             this.path = path;
         }

@@ -241,6 +241,10 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
                 process.StartInfo.CreateNoWindow = true;
                 process.Start();
                 process.WaitForExit();
+                // A failed conversion may leave a partial file. It is emptied, so the check below
+                // deletes it and a later attempt converts again.
+                if (process.ExitCode != 0)
+                    new FileStream(fileformat, FileMode.Create, FileAccess.Write).Close();
                 process.Dispose();
             }
             // Still empty means the conversion produced nothing. The placeholder is deleted so a
@@ -298,9 +302,12 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
             DsError.ThrowExceptionForHR(hr);
 
             // The wait handle wraps the graph's event handle, so EventWait wakes whenever the
-            // graph queues events.
+            // graph queues events. The graph owns that handle; the event's own is closed here.
             m_mre = new ManualResetEvent(false);
-            m_mre.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(evtHandle, true);
+            m_mre.SafeWaitHandle.Close();
+            m_mre.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(evtHandle, false);
+            // A teardown left the state at Exiting; the next one must signal this thread too.
+            m_State = GraphState.Stopped;
             t = new Thread(new ThreadStart(EventWait));
             // A background thread does not keep the process alive.
             t.IsBackground = true;
@@ -320,7 +327,7 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
         {
             try
             {
-                lock (new object[] { dock, videoWindow })
+                lock (this)
                 {
                     // Setting Exiting and signalling the event wakes EventWait so that it leaves
                     // its loop.
@@ -394,6 +401,12 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
                                 if (Stopped != null)
                                 {
                                     Stopped(this, EventArgs.Empty);
+                                }
+                                // A handler that unloaded the player has released the graph, so
+                                // there are no more events to read.
+                                if (m_State == GraphState.Exiting)
+                                {
+                                    return;
                                 }
                             }
                             hr = mediaEventEx.FreeEventParams(code, p1, p2);
