@@ -91,8 +91,8 @@ namespace WelreTra.Lib.Data.Project.MLPC_v2_0_Commands
             Image previousImage = image;
             if(needBuffer == false)
             {
-                // Each unbuffered Excute decodes a fresh image that BackgorundChanged later
-                // releases.
+                // Each unbuffered Excute decodes a fresh image that BackgorundChanged, or this
+                // setter's next run, later releases.
                 image = Image.FromFile(imagePath);
             }
 			project.Stage.panel_Stage.BackgroundImage = image;
