@@ -423,7 +423,7 @@ namespace WelreTra.Lib.Data.Files
                         // chCount+2 because chCount+1 was already checked to be whitespace.
                         for (int ch = chCount + 2; ch < line.Length && line[ch] != '#'; ch++)
                         {
-                            if (!IsWhiteSpace(line[ch]) && line[ch] != '#')
+                            if (!IsWhiteSpace(line[ch]))
                                 throw new FormatException($"Line {lineIndex}, {chCount}: Incorrect beginning of the block, it must be eng by '{{'.");
                         }
                         FinishPart();
@@ -439,7 +439,7 @@ namespace WelreTra.Lib.Data.Files
                             throw new FormatException($"Line {lineIndex}, {chCount}: Incorrect ending of the block, it must be only one character '}}' there.");
                         for (int ch = chCount + 2; ch < line.Length && line[ch] != '#'; ch++)
                         {
-                            if (!IsWhiteSpace(line[ch]) && line[ch] != '#')
+                            if (!IsWhiteSpace(line[ch]))
                                 throw new FormatException($"Line {lineIndex}, {chCount}: Incorrect ending of the block, it must be only one character '}}' there.");
                         }
                         partBuilder.Append("}");
