@@ -178,28 +178,28 @@ namespace WelreTra.Lib.Media.Vision {
                     this.players[x][y].SetLocation(new Point((int)(roleWidth * x), (int)(roleHeight * y)));
                 }
                 else {
-                    float localLrcHeight;
-                    float tmpWidth;
-                    float wid_hei_rate =((float) this.players[x][y].VideoWidth)/this.players[x][y].VideoHeight;
+                    float widthAtCellHeight;
+                    float heightAtCellWidth;
+                    float aspectRatio =((float) this.players[x][y].VideoWidth)/this.players[x][y].VideoHeight;
                     // This is the height the picture would need at full cell width. Example: a
                     // panel of 800x450 with 2 columns and 1 row gives a 400x450 cell. A 1920x1080
                     // video gives 400/1.78 = 225.
-                    tmpWidth=((float)roleWidth)/wid_hei_rate;
-                    // Too tall at full width, so the picture fills the cell height, and
-                    // localLrcHeight is used as the width, centred horizontally.
-                    if (tmpWidth > roleHeight)
+                    heightAtCellWidth=roleWidth/aspectRatio;
+                    // Too tall at full width, so the picture fills the cell height at the width that
+                    // keeps its aspect ratio, centred horizontally.
+                    if (heightAtCellWidth > roleHeight)
                     {
-                        localLrcHeight = (roleHeight) * wid_hei_rate;
-                        this.players[x][y].SetSize(new Size((int)localLrcHeight, (int)roleHeight));
+                        widthAtCellHeight = roleHeight * aspectRatio;
+                        this.players[x][y].SetSize(new Size((int)widthAtCellHeight, (int)roleHeight));
                         this.players[x][y].SetLocation(
-                            new Point((int)(roleWidth * x + (roleWidth - localLrcHeight) / 2), (int)(roleHeight * y))
+                            new Point((int)(roleWidth * x + (roleWidth - widthAtCellHeight) / 2), (int)(roleHeight * y))
                             );
                     }
                     else {
                         // Example continued: size 400x225 at y = (450-225)/2 = 112.
-                        this.players[x][y].SetSize(new Size((int)roleWidth, (int)tmpWidth));
+                        this.players[x][y].SetSize(new Size((int)roleWidth, (int)heightAtCellWidth));
                         this.players[x][y].SetLocation(
-                            new Point((int)(roleWidth * x), (int)(roleHeight * y + (roleHeight - tmpWidth) / 2))
+                            new Point((int)(roleWidth * x), (int)(roleHeight * y + (roleHeight - heightAtCellWidth) / 2))
                             );
                     }
                 }
