@@ -176,9 +176,9 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
         {
             get
             {
-                int cx;
-                DsError.ThrowExceptionForHR(basicVideo.get_VideoHeight(out cx));
-                return cx;
+                int cy;
+                DsError.ThrowExceptionForHR(basicVideo.get_VideoHeight(out cy));
+                return cy;
             }
         }
 
@@ -203,7 +203,7 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
         IMediaSeeking mediaSeeking = null;
         IMediaPosition mediaPosition = null;
         IVideoFrameStep frameStep = null;
-        Thread t;
+        Thread eventThread;
         ManualResetEvent m_mre;
         volatile GraphState m_State = GraphState.Stopped;
         enum GraphState
@@ -223,19 +223,18 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
         /// </summary>
         void TryFormat()
         {
-            string fileformat;
-            fileformat = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(this.path),
+            string convertedPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(this.path),
                     System.IO.Path.GetFileNameWithoutExtension(this.path) + ".ml2h.vp_ds.wmv");
-            if (!new FileInfo(fileformat).Exists)
+            if (!new FileInfo(convertedPath).Exists)
             {
                 // An empty placeholder is created before converting. -y lets the converter
                 // overwrite it.
-                new FileStream(fileformat, FileMode.Create, FileAccess.Write).Close();
+                new FileStream(convertedPath, FileMode.Create, FileAccess.Write).Close();
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.StartInfo.FileName = Environment.CurrentDirectory + "/ffmpeg.exe";
                 process.StartInfo.Arguments = string.Format("-y -v quiet -i \"{0}\" \"{1}\"",
                     this.path.Replace('\\', '/'),
-                    fileformat.Replace('\\', '/'));
+                    convertedPath.Replace('\\', '/'));
                 process.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.CreateNoWindow = true;
@@ -244,19 +243,19 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
                 // A failed conversion may leave a partial file. It is emptied, so the check below
                 // deletes it and a later attempt converts again.
                 if (process.ExitCode != 0)
-                    new FileStream(fileformat, FileMode.Create, FileAccess.Write).Close();
+                    new FileStream(convertedPath, FileMode.Create, FileAccess.Write).Close();
                 process.Dispose();
             }
             // Still empty means the conversion produced nothing. The placeholder is deleted so a
             // later attempt converts again.
-            if (new FileInfo(fileformat).Length == 0)
+            if (new FileInfo(convertedPath).Length == 0)
             {
-                File.Delete(fileformat);
+                File.Delete(convertedPath);
                 throw new Exception("TryFormat() Failed.");
             }
             // Switches this.path to the converted file. The graph built in _Load is kept and
             // rendered again.
-            this.Load(fileformat);
+            this.Load(convertedPath);
         }
 
         void _Load()
@@ -308,10 +307,10 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
             m_mre.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(evtHandle, false);
             // A teardown left the state at Exiting; the next one must signal this thread too.
             m_State = GraphState.Stopped;
-            t = new Thread(new ThreadStart(EventWait));
+            eventThread = new Thread(new ThreadStart(EventWait));
             // A background thread does not keep the process alive.
-            t.IsBackground = true;
-            t.Start();
+            eventThread.IsBackground = true;
+            eventThread.Start();
         }
 
         void closeVideo()
@@ -381,7 +380,7 @@ namespace WelreTra.Lib.Media.Vision.VideoPlayers
         {
             while (true)
             {
-                m_mre.WaitOne(-1, true);
+                m_mre.WaitOne(Timeout.Infinite, true);
                 lock (this)
                 {
                     if (m_State != GraphState.Exiting)
