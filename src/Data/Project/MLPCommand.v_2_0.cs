@@ -73,13 +73,13 @@ namespace WelreTra.Lib.Data.Project
 				if (MLPCManager.Commands.Where(val => val.Key == command.Key).Count() == 0)
 				{
 					//如果全名查詢失敗，則以別名搜尋所有曾經註冊在列表內的命新。
-					var aliaSel = MLPCManager.Aliases.Where(val => val.Key == command.Key);
+					var aliasMatches = MLPCManager.Aliases.Where(val => val.Key == command.Key);
 					//如果沒有找到
-					if(aliaSel.Count() == 0)
+					if(aliasMatches.Count() == 0)
 					{
                         throw new FormatException($"Unknown key name or alias.\"{command.Key}\"");
 					}
-                    import = aliaSel.Single().Value.Factory_Make();
+                    import = aliasMatches.Single().Value.Factory_Make();
 				}
 				else
 				{
@@ -287,10 +287,10 @@ namespace WelreTra.Lib.Data.Project
 			//以 2/3 分出 2 個進度段
 			var middleValue = beginValue + (endValue - beginValue) * 2 / 3;
 			//讀取 Keylog
-			var kl2 = new KeyLog_v2_0();
+			var keyLog = new KeyLog_v2_0();
 			// The KeyLog read takes the first two thirds of the progress range. For 0 to 90, it
 			// reports 0 to 60, and command processing reports 60 to 90.
-			kl2.Load(path, proProgressWindow, beginValue, middleValue);
+			keyLog.Load(path, proProgressWindow, beginValue, middleValue);
 
 			//讀取 KeyLog 下一個進度
 			if (proProgressWindow != null)
@@ -303,7 +303,7 @@ namespace WelreTra.Lib.Data.Project
 			}
 
 			//讀取 Header
-			var pair = kl2.ProcessedLines[0].Where(val => val.Key == KeyName_Project_Version).First();
+			var pair = keyLog.ProcessedLines[0].Where(val => val.Key == KeyName_Project_Version).First();
 			//檢查格式是否正確
 			if (Version.Parse(pair.Value) != Version)
 			{
@@ -311,20 +311,20 @@ namespace WelreTra.Lib.Data.Project
 					$"\"{KeyName_Project_Version} = \"{Version.ToString(2)}\"\".");
 			}
 			// The header line must hold exactly one entry, the version.
-			if(kl2.ProcessedLines[0].Count > 1)
+			if(keyLog.ProcessedLines[0].Count > 1)
 			{
 				throw new FormatException("Active Line 0: Header error. It must be " +
 					$"\"{KeyName_Project_Version} = \"{Version.ToString(2)}\"\".");
 			}
 
 			//循環讀取所有數據
-			for (int nali = 1; nali < kl2.ProcessedLines.Count; nali++)
+			for (int activeLineIndex = 1; activeLineIndex < keyLog.ProcessedLines.Count; activeLineIndex++)
 			{
-				var parts = kl2.ProcessedLines[nali];
+				var parts = keyLog.ProcessedLines[activeLineIndex];
 				int anonymousValueReadCount = 0;
 				// Counts the entries consumed as Page or Key. The chain is built by skipping that
 				// many leading entries, so these parameters are expected to lead the line.
-				int oknReadCount = 0;
+				int optionalKeyNameReadCount = 0;
                 //設定部分
                 //解析 Page，預計是一個數字，表示修改或影響某一個頁面。
                 var setPage = ReadParameter(KeyName_Page);
@@ -343,16 +343,16 @@ namespace WelreTra.Lib.Data.Project
                 {
                     // Each anonymous value must have been consumed as Page or Key. Leftover ones
                     // are rejected.
-                    throw new FormatException($"Active Line {nali + 1}: Too many anonymous values.");
+                    throw new FormatException($"Active Line {activeLineIndex + 1}: Too many anonymous values.");
                 }
                 //指令區
-                MLPCommand_v2_0 mlpCommand = new MLPCommand_v2_0(this, parts.Skip(oknReadCount).ToList());
+                MLPCommand_v2_0 mlpCommand = new MLPCommand_v2_0(this, parts.Skip(optionalKeyNameReadCount).ToList());
                 //指定對象
                 if (setPage == "*")
                 {
                     if (AvailbableToCheckCommand(mlpCommand.Workflow.ToArray(), MLPCommandAttribute.AvailableForKeyLogPages, out _) == false)
                     {
-                        throw new FormatException($"Active Line {nali + 1}: Command can't use to KeyLog pages.");
+                        throw new FormatException($"Active Line {activeLineIndex + 1}: Command can't use to KeyLog pages.");
                     }
 
                     // The same command object is stored on all 32 pages. Its disposed flag keeps
@@ -366,7 +366,7 @@ namespace WelreTra.Lib.Data.Project
                         }
                         catch (ArgumentException e)
                         {
-                            throw new FormatException($"Active Line {nali + 1}: {e.Message}", e);
+                            throw new FormatException($"Active Line {activeLineIndex + 1}: {e.Message}", e);
                         }
                     }
                 }
@@ -374,7 +374,7 @@ namespace WelreTra.Lib.Data.Project
                 {
                     if (AvailbableToCheckCommand(mlpCommand.Workflow.ToArray(), MLPCommandAttribute.AvailableForInitialization, out int i) == false)
                     {
-                        throw new FormatException($"Active Line {nali + 1}: Command can't use to initialization page.");
+                        throw new FormatException($"Active Line {activeLineIndex + 1}: Command can't use to initialization page.");
                     }
                     // Initialization lines run once, here, and are never stored on a page, so they
                     // are disposed right away.
@@ -385,7 +385,7 @@ namespace WelreTra.Lib.Data.Project
                 {
                     if (AvailbableToCheckCommand(mlpCommand.Workflow.ToArray(), MLPCommandAttribute.AvailableForKeyLogPages, out int i) == false)
                     {
-                        throw new FormatException($"Active Line {nali + 1}: Command can't use to KeyLog page.");
+                        throw new FormatException($"Active Line {activeLineIndex + 1}: Command can't use to KeyLog page.");
                     }
 
                     // The page number is parsed from the text as given. A non-numeric value makes
@@ -393,16 +393,15 @@ namespace WelreTra.Lib.Data.Project
                     int pageNumber = int.Parse(setPage);
                     if (pageNumber < MinPageNumber || MaxPageNumber < pageNumber)
                     {
-                        throw new FormatException($"Active Line {nali + 1}: The page number should in [{MinPageNumber}, {MaxPageNumber}].");
+                        throw new FormatException($"Active Line {activeLineIndex + 1}: The page number should in [{MinPageNumber}, {MaxPageNumber}].");
                     }
-                    var list = pages[pageNumber];
                     try
                     {
-                        list.Add(new KeyValuePair<Keys, MLPCommand_v2_0>((Keys)Enum.Parse(typeof(Keys), setKey), mlpCommand));
+                        pages[pageNumber].Add(new KeyValuePair<Keys, MLPCommand_v2_0>((Keys)Enum.Parse(typeof(Keys), setKey), mlpCommand));
                     }
                     catch (ArgumentException e)
                     {
-                        throw new FormatException($"Active Line {nali + 1}: {e.Message}", e);
+                        throw new FormatException($"Active Line {activeLineIndex + 1}: {e.Message}", e);
                     }
 
                 }
@@ -411,12 +410,12 @@ namespace WelreTra.Lib.Data.Project
                 {
                     proProgressWindow.Invoke(new Action(() =>
                     {
-                        // Example: middle 60, end 90 and 4 lines give 75 when nali is 1. The last
-                        // line yields exactly endValue, and the clamp guards against float
+                        // Example: middle 60, end 90 and 4 lines give 75 when activeLineIndex is 1.
+                        // The last line yields exactly endValue, and the clamp guards against float
                         // rounding.
-                        var preProgress = middleValue + (endValue - middleValue) * ((float)(nali + 1) / kl2.ProcessedLines.Count);
+                        var preProgress = middleValue + (endValue - middleValue) * ((float)(activeLineIndex + 1) / keyLog.ProcessedLines.Count);
                         preProgress = preProgress < endValue ? preProgress : endValue;
-                        proProgressWindow.SetProgress(preProgress, $"Processing commands: {nali + 1}/{kl2.ProcessedLines.Count}.");
+                        proProgressWindow.SetProgress(preProgress, $"Processing commands: {activeLineIndex + 1}/{keyLog.ProcessedLines.Count}.");
                     }));
                 }
                 #region ReadParameter
@@ -427,7 +426,7 @@ namespace WelreTra.Lib.Data.Project
                     var pp = parts.Where(val => val.Key == keyName);
                     if (pp.Count() > 1)
                     {
-                        throw new FormatException($"Active Line {nali + 1}: Too much optional key name arguments \"{keyName}\".");
+                        throw new FormatException($"Active Line {activeLineIndex + 1}: Too much optional key name arguments \"{keyName}\".");
                     }
                     else if (pp.Count() == 0)
                     {
@@ -436,21 +435,21 @@ namespace WelreTra.Lib.Data.Project
                         pp = parts.Where(val => val.Key == KeyLog_v2_0.AnonymousValuePrefix + anonymousValueReadCount);
                         if (pp.Count() > 1)
                         {
-                            throw new FormatException($"Active Line {nali + 1}: Unknown Error, but it beacause of too much same key name argument \"{KeyLog_v2_0.AnonymousValuePrefix + anonymousValueReadCount}\".");
+                            throw new FormatException($"Active Line {activeLineIndex + 1}: Unknown Error, but it beacause of too much same key name argument \"{KeyLog_v2_0.AnonymousValuePrefix + anonymousValueReadCount}\".");
                         }
                         else if (pp.Count() == 0)
                         {
-                            throw new FormatException($"Active Line {nali + 1}: Missing optional key name arguments \"{keyName}\".");
+                            throw new FormatException($"Active Line {activeLineIndex + 1}: Missing optional key name arguments \"{keyName}\".");
                         }
                         else
                         {
-                            var temp = pp.Single().Value; ++anonymousValueReadCount; ++oknReadCount;
+                            var temp = pp.Single().Value; ++anonymousValueReadCount; ++optionalKeyNameReadCount;
                             return temp;
                         }
                     }
                     else
                     {
-                        var temp = pp.Single().Value; ++oknReadCount;
+                        var temp = pp.Single().Value; ++optionalKeyNameReadCount;
                         return temp;
                     }
                 }
