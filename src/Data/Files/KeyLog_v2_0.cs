@@ -42,7 +42,7 @@ namespace WelreTra.Lib.Data.Files
             var _visibleItems = new List<KeyValuePair<string, string>>();
             // Each open block pushes how many header pairs it added, so its closing line can
             // remove exactly those pairs.
-            var _anonymousedBlocksCounter = new Stack<int>();
+            var blockHeaderPairCounts = new Stack<int>();
             // Tracks how many anonymous numbers each block header consumed, so numbering resumes
             // at the same value after the block closes.
             var anonymousValueCounterStack = new Stack<int>();
@@ -98,7 +98,7 @@ namespace WelreTra.Lib.Data.Files
 
                     foreach (var kv in visibleItems)
                         _visibleItems.Add(kv);
-                    _anonymousedBlocksCounter.Push(visibleItems.Count());
+                    blockHeaderPairCounts.Push(visibleItems.Count());
                     // The "{" part itself took one anonymous number, so it is excluded from the
                     // count that gets carried forward.
                     anonymousValueCounterStack.Push(aValueCount - anonymousValueCount - 1);
@@ -111,10 +111,10 @@ namespace WelreTra.Lib.Data.Files
                         throw new FormatException($"Active Line {partsCount}: Unknown error, but do you meaing the part '}}' to be a beginning of a block?");
                     // A "}" with no open block makes Pop throw InvalidOperationException rather
                     // than FormatException.
-                    int blockCount = _anonymousedBlocksCounter.Pop();
+                    int headerPairCount = blockHeaderPairCounts.Pop();
                     // Removes this block's header pairs from the end, which works only because
                     // blocks close in reverse order of opening.
-                    _visibleItems.RemoveRange(_visibleItems.Count - blockCount, blockCount);
+                    _visibleItems.RemoveRange(_visibleItems.Count - headerPairCount, headerPairCount);
                     anonymousValueCount -= anonymousValueCounterStack.Pop();
                 }
                 else
@@ -142,9 +142,9 @@ namespace WelreTra.Lib.Data.Files
         /// from the starting count passed in, and the final count is returned through the out
         /// parameter.
         /// </summary>
-        List<KeyValuePair<string, string>> GetKeyValues(string[] lineParts, int lineIndex, out int anonymousValueCount, int anonymousedValueCount)
+        List<KeyValuePair<string, string>> GetKeyValues(string[] lineParts, int lineIndex, out int anonymousValueCount, int startingAnonymousValueCount)
         {
-            anonymousValueCount = anonymousedValueCount;
+            anonymousValueCount = startingAnonymousValueCount;
             List<KeyValuePair<string, string>> result = new List<KeyValuePair<string, string>>();
 
             for (int partsCount = 0; partsCount < lineParts.Length; ++partsCount)
