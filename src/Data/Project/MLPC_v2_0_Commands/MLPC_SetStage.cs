@@ -24,11 +24,10 @@ namespace WelreTra.Lib.Data.Project.MLPC_v2_0_Commands
         {
             this.project = project;
             this.mlpc = mlpc;
-            string origin = args;
 
             string argStageGridColumn = new string(args.TakeWhile(ch => ch != ',').ToArray());
             int realStageGridColumn = int.Parse(argStageGridColumn);
-            int realStageGridRow = int.Parse(origin.Substring(argStageGridColumn.Length + 1));
+            int realStageGridRow = int.Parse(args.Substring(argStageGridColumn.Length + 1));
             // Rejected at load time, so SetGrid on the cue always gets at least a 1×1 grid. A
             // missing comma throws ArgumentOutOfRangeException from Substring first, and
             // non-numbers throw from int.Parse.

@@ -50,12 +50,12 @@ namespace WelreTra.Lib.Data.Project.MLPC_v2_0_Commands
         public void CheckWorkflow(IMLPCommand[] workflow)
         {
             int i;
-            string haveMustName = new MLPC_Video().Name;
+            string requiredName = new MLPC_Video().Name;
             for (i = 0; i < workflow.Length; i++)
-                if (workflow[i].Name == haveMustName)
+                if (workflow[i].Name == requiredName)
                     break;
             if (i >= workflow.Length)
-                throw new FormatException("StagePosition need to have at least one " + haveMustName + ".");
+                throw new FormatException("StagePosition need to have at least one " + requiredName + ".");
         }
         public void Excute()
         {
