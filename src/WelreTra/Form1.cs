@@ -83,7 +83,7 @@ namespace WelreTra
             WindowState = FormWindowState.Minimized;
 
 
-            #region Init (Before SizeChangedxx)
+            #region Init (Before SizeChanged)
             // These must run before Size is set. Setting Size raises SizeChanged, which lays out
             // the list box and the stage, and Stage_Lay needs stage_Layout assigned by Stage_Init.
             KeyEventModel_Init();
@@ -92,7 +92,7 @@ namespace WelreTra
             #region Get Max Size
             Size = new System.Drawing.Size(1024, 576);
             #endregion
-            #region Init (After SizeChangedxx)
+            #region Init (After SizeChanged)
             // Lay out again explicitly, because SizeChanged does not fire if the size was already
             // 1024 x 576.
             KeyEventModel_Lay();
